@@ -16,7 +16,7 @@ namespace EasyScreenRectCapture
 {
 	public class CandidateService
 	{
-		public static (double, double, double, double) candidate = (0.0, 0.0, 0.0, 0.0);
+		public static (double x, double y, double xx, double yy) candidate = (0.0, 0.0, 0.0, 0.0);
 
 		public static List<double> LeftPopular = new List<double>();
 
@@ -829,7 +829,7 @@ namespace EasyScreenRectCapture
 		/// <summary>
 		/// Holds x, y, width and height in DIP.
 		/// </summary>
-		public (double, double, double, double) MainWindowRect { get; set; } = (0.0, 0.0, 0.0, 0.0);
+		public (double left, double top, double width, double height) MainWindowRect { get; set; } = (0.0, 0.0, 0.0, 0.0);
 
 
 		public (double, double, double, double) UsageWindowRect { get; set; } = (0.0, 0.0, 0.0, 0.0);

@@ -66,7 +66,7 @@ namespace EasyScreenRectCapture
             // The mask alpha is 256 times MaskPercent / 100, rounded, then cast to byte. For
             // example, 50 gives 128. At 100 the result is 256, which does not fit in a byte, so
             // the cast gives a different value than 255.
-            ScreenPath.Fill = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)Math.Round(256 * ConfigService.cStrage.MaskPercent / 100), 255, 255, 255));
+            ScreenPath.Fill = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)Math.Round(256.0 * ConfigService.cStrage.MaskPercent / 100), 255, 255, 255));
 
             // Geometry1 covers the whole window. Geometry2 is the selection, and it is excluded
             // from Geometry1 by the Exclude mode, so the mask is drawn everywhere except inside
