@@ -645,6 +645,7 @@ namespace EasyScreenRectCapture
 				cStrage = new ConfigStrage
 				{
 					MainWindowRect = (0.0, 0.0, Application.Current.MainWindow.MinWidth, Application.Current.MainWindow.MinHeight),
+					UsageWindowRect = (0.0, 0.0, windowMinimum.Width, windowMinimum.Height),
 					DelayTime = 200,
 					MaskPercent = 40,
 					MinimizeWindowChecked = true,
