@@ -23,9 +23,10 @@ namespace EasyScreenRectCapture
 
         public static MessageBoxResult Show(Window owner, string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
         {
-            // A minimised owner has no useful rectangle to centre on, so the standard placement is
-            // used without installing a hook.
-            if (owner.WindowState == WindowState.Minimized)
+            // A minimised owner has no useful rectangle to centre on, and an owner without a
+            // PresentationSource has no window handle yet, so the standard placement is used
+            // without installing a hook.
+            if (owner.WindowState == WindowState.Minimized || PresentationSource.FromVisual(owner) == null)
             {
                 return MessageBox.Show(owner, messageBoxText, caption, button, icon);
             }
