@@ -312,16 +312,15 @@ namespace EasyScreenRectCapture
                     if (match.Success)
                     {
                         int d = match.Groups["digit"].Value.Length;
-                        int s = int.Parse(match.Groups["start"].Value);
                         // The "end" group always starts with "..", which is dropped here; an empty
                         // rest means the range has no upper limit.
                         string endValue = match.Groups["end"].Value.Substring(2);
-                        // int.Parse throws on numbers that do not fit in an int, such as a start
-                        // or end with more than ten digits.
-                        int e = endValue == ""? int.MaxValue : int.Parse(endValue);
+                        // A start or end that does not fit in an int, such as one with more than
+                        // ten digits, is rejected like a wrong range.
+                        int e = int.MaxValue;
                         // The start must be strictly below the end, so a single-value range such
                         // as "n;5..5" is rejected.
-                        if (s < e)
+                        if (int.TryParse(match.Groups["start"].Value, out int s) && (endValue == "" || int.TryParse(endValue, out e)) && s < e)
                         {
                             return (new DefinitionUnit(UnitType.SerialNum, d, s, e, null), firstClosingBracket + 1, "");
                         }

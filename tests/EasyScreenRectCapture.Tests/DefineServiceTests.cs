@@ -103,6 +103,7 @@ namespace EasyScreenRectCapture.Tests
         [InlineData("a[Y]", 1, "[]内の定義が正しくありません")]
         [InlineData("a[n1..]", 1, "連番の定義が正しくありません")]
         [InlineData("a[n;5..5]", 1, "連番の開始値または終了値が正しくありません")]
+        [InlineData("a[n;99999999999..]", 1, "連番の開始値または終了値が正しくありません")]
         [InlineData("[n;1..]-[nn;1..]", 16, "連番は一度しか使えません")]
         [InlineData(@"a\x", 1, "\"\\x\"が正しくありません")]
         [InlineData(@"ab\", 2, @"\で終わることはできません")]
