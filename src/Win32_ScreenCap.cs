@@ -42,6 +42,7 @@ namespace EasyScreenRectCapture
         #region 定数定義、インポート
         private const int CURSOR_SHOWING = 0x00000001;
         private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9;
+        private const int DWMWA_CLOAKED = 14;
 
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -69,6 +70,9 @@ namespace EasyScreenRectCapture
 
         [DllImport("dwmapi.dll")]
         private static extern int DwmGetWindowAttribute(IntPtr hwnd, int dwAttribute, out RECT pvAttribute, int cbAttribute);
+
+        [DllImport("dwmapi.dll")]
+        private static extern int DwmGetWindowAttribute(IntPtr hwnd, int dwAttribute, out int pvAttribute, int cbAttribute);
         #endregion
 
         /// <summary>
@@ -81,8 +85,7 @@ namespace EasyScreenRectCapture
 
             using (var g = Graphics.FromImage(bitmap))
             {
-                // CaptureBlt takes layered (translucent) windows into the copy as well.
-                g.CopyFromScreen(bounds.X, bounds.Y, 0, 0, bounds.Size, CopyPixelOperation.SourceCopy | CopyPixelOperation.CaptureBlt);
+                g.CopyFromScreen(bounds.X, bounds.Y, 0, 0, bounds.Size, CopyPixelOperation.SourceCopy);
 
                 if (captureMouseCursor)
                 {
@@ -116,10 +119,12 @@ namespace EasyScreenRectCapture
         {
             var windows = new List<IntPtr>();
 
-            // EnumWindows walks the top-level windows in Z order, front first.
+            // EnumWindows walks the top-level windows in Z order, front first. Cloaked windows
+            // (another virtual desktop, suspended store apps) are visible to Windows but not on
+            // screen, so they are skipped.
             EnumWindows((hWnd, lParam) =>
             {
-                if (IsWindowVisible(hWnd))
+                if (IsWindowVisible(hWnd) && !(DwmGetWindowAttribute(hWnd, DWMWA_CLOAKED, out int cloaked, sizeof(int)) == 0 && cloaked != 0))
                 {
                     windows.Add(hWnd);
                 }
