@@ -31,7 +31,7 @@ namespace EasyScreenRectCapture
                 // a message box.
                 string path = Path.Combine(path1, path2);
 
-                if (Directory.Exists(path))
+                if (File.Exists(path) || Directory.Exists(path))
                 {
                     // Quoting keeps a path with spaces as one Explorer argument.
                     if (path.Contains(" "))

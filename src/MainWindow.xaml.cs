@@ -895,6 +895,8 @@ namespace EasyScreenRectCapture
 
         private async void ComboFoldername_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // Typed text that matches no history entry leaves nothing selected.
+            if (ComboFoldername.SelectedItem == null) { return; }
             if (!Setting.comboEventEnable) { return; }
             Setting.comboEventEnable = false;
 

@@ -97,12 +97,9 @@ namespace EasyScreenRectCapture
                 squareDrawed = true;
 
                 WritePopupText();
-                if (this.captureMode == CaptureMode.NewWithRect)
-                {
-                    // Snap candidates are rebuilt only for NewWithRect, where the screenshot is
-                    // new. Undo keeps the candidates made for the stored image.
-                    CandidateService.MakeCandidateXY(startPoint.X, startPoint.Y, endPoint.X, endPoint.Y, true, new System.Drawing.Rectangle(0, 0, 0, 0));
-                }
+                // Snap candidates are rebuilt for both modes: a cancelled capture before Undo has
+                // already cleared them.
+                CandidateService.MakeCandidateXY(startPoint.X, startPoint.Y, endPoint.X, endPoint.Y, true, new System.Drawing.Rectangle(0, 0, 0, 0));
             }
             else
             {
