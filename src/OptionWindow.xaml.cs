@@ -28,6 +28,8 @@ namespace EasyScreenRectCapture
             CheckCopyToClipboard.IsChecked = ConfigService.cStrage.CopyToClipboardChecked;
             CheckCaptureMouseCursor.IsChecked = ConfigService.cStrage.CaptureMouseCursorChecked;
 
+            JpegUpDown.NumericScroll.Minimum = ConfigService.JpegQualityLimit.Item1;
+            JpegUpDown.NumericScroll.Maximum = ConfigService.JpegQualityLimit.Item2;
             JpegUpDown.NumericScroll.Value = ConfigService.cStrage.JpegQuality;
 
             CheckTiffNoCompress.IsChecked = ConfigService.cStrage.TiffNoCompress;
