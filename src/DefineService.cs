@@ -58,14 +58,13 @@ namespace EasyScreenRectCapture
                 return (AnalysisResult.FalureOther, match.Index, "ファイル名に使用できない文字が使われています", "");
             }
 
+            // The time is read once, so every date and time unit comes from the same moment.
+            DateTime now = DateTime.Now;
             while (index < filenameDef.Length)
             {
                 (defUnit, nextIndex, unitAnalysisErrorMsg) = GetUnit(filenameDef, index);
                 if (defUnit != null)
                 {
-                    // The time is read separately for each unit, so a pattern that straddles a
-                    // second or day boundary can mix values from two moments.
-                    DateTime now = DateTime.Now;
                     if (defUnit.Type == UnitType.Text)
                     {
                         filename.Append(defUnit.Text);
@@ -195,8 +194,9 @@ namespace EasyScreenRectCapture
                     // name "cap001".
                     filenames.Add(Path.GetFileNameWithoutExtension(file));
                 }
-                // BinarySearch below needs the list sorted with the same default comparer.
-                filenames.Sort();
+                // Windows file names ignore case, so the list is sorted, and BinarySearch below
+                // searches it, with the same case-insensitive comparer.
+                filenames.Sort(StringComparer.OrdinalIgnoreCase);
             }
             catch (Exception)
             {
@@ -215,7 +215,7 @@ namespace EasyScreenRectCapture
             for (int n = startNum; n <= endNum; n++)
             {
                 filenameSerialResult = filenameComplete.Replace("?", n.ToString(digitFormat));
-                if (filenames.BinarySearch(filenameSerialResult) < 0)
+                if (filenames.BinarySearch(filenameSerialResult, StringComparer.OrdinalIgnoreCase) < 0)
                 {
                     return (AnalysisResult.Success, -1, "", filenameSerialResult);
                 }

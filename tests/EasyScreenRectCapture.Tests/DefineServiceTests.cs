@@ -34,13 +34,13 @@ namespace EasyScreenRectCapture.Tests
         }
 
         [Fact]
-        public void SerialTakesTheNextFreeNumberPaddedIgnoringExtensions()
+        public void SerialTakesTheNextFreeNumberPaddedIgnoringExtensionsAndCase()
         {
-            Touch("cap001.png", "cap002.jpg", "cap004.bmp", "other.txt");
+            Touch("cap001.png", "cap002.jpg", "CAP003.png", "cap005.bmp", "other.txt");
 
             var result = Analyse("cap[nnn;1..]", folder);
 
-            Assert.Equal((AnalysisResult.Success, -1, "", "cap003"), result);
+            Assert.Equal((AnalysisResult.Success, -1, "", "cap004"), result);
         }
 
         [Fact]
