@@ -42,10 +42,15 @@ namespace EasyScreenRectCapture
             IntPtr WindLong = GetWindowLong(hWnd, GWLP_HWNDPARENT);
             IntPtr ThreadId = GetCurrentThreadId();
             // The hook is thread-local, so it only sees windows created on this UI thread; it has
-            // to be installed before MessageBox.Show creates the dialog.
-            hHook = SetWindowsHookEx(WH_CBT, HookProc, WindLong, ThreadId);
+            // to be installed before MessageBox.Show creates the dialog. Its procedure is in this
+            // process, so no module handle is given.
+            HOOKPROC hookProc = HookProc;
+            hHook = SetWindowsHookEx(WH_CBT, hookProc, IntPtr.Zero, ThreadId);
 
-            return MessageBox.Show(ownerWindow, messageBoxText, caption, button, icon);
+            MessageBoxResult result = MessageBox.Show(ownerWindow, messageBoxText, caption, button, icon);
+            // The delegate must outlive the hook, which native code calls while the box is open.
+            GC.KeepAlive(hookProc);
+            return result;
         }
 
         private IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam)
