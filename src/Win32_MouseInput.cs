@@ -30,7 +30,8 @@ namespace EasyScreenRectCapture
             public int mouseData;
             public int dwFlags;
             public int time;
-            public int dwExtraInfo;
+            // ULONG_PTR in the native struct, so it is pointer-sized.
+            public System.IntPtr dwExtraInfo;
         }
 
         #region 定数定義、インポート
