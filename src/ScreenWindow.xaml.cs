@@ -60,7 +60,10 @@ namespace EasyScreenRectCapture
             // Only New and NewWithRect take a fresh screenshot. Other modes reuse the bitmap
             // already stored in ImageService, so the overlay shows the same frozen screen as the
             // previous capture.
-            var brush = new ImageBrush(Imaging.CreateBitmapSourceFromHBitmap(ImageService.screenBitmap.GetHbitmap(), IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions())) { Stretch = Stretch.Fill };
+            IntPtr hBitmap = ImageService.screenBitmap.GetHbitmap();
+            var brush = new ImageBrush(Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions())) { Stretch = Stretch.Fill };
+            // The bitmap source holds its own copy of the pixels, so the GDI bitmap is freed here.
+            Win32_ScreenCap.DeleteObject(hBitmap);
             this.Background = brush;
 
             // The mask alpha is 256 times MaskPercent / 100, rounded, then cast to byte. For

@@ -58,7 +58,7 @@ namespace EasyScreenRectCapture
 
         [DllImport("gdi32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool DeleteObject(IntPtr hObject);
+        public static extern bool DeleteObject(IntPtr hObject);
 
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]
