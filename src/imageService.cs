@@ -180,9 +180,10 @@ namespace EasyScreenRectCapture
 
             // FileMode.Create truncates an existing file, which the caller has already confirmed
             // with the user.
-            using (var fs = new FileStream(filePath, FileMode.Create))
+            // Opening the file is inside the try, so a read-only or locked file is reported too.
+            try
             {
-                try
+                using (var fs = new FileStream(filePath, FileMode.Create))
                 {
                     if (saveFormat == SaveFormat.Jpeg)
                     {
@@ -207,13 +208,13 @@ namespace EasyScreenRectCapture
 
                     isSaved = true;
                 }
-                catch (Exception ex)
-                {
-                    CustomMsgBox.Show(owner, $"画像の保存に失敗しました。\n\n{ex.Message}", "EasyScreenRectCapture",
-                                    MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            }
+            catch (Exception ex)
+            {
+                CustomMsgBox.Show(owner, $"画像の保存に失敗しました。\n\n{ex.Message}", "EasyScreenRectCapture",
+                                MessageBoxButton.OK, MessageBoxImage.Asterisk);
 
-                    isSaved = false;
-                }
+                isSaved = false;
             }
 
             // The parameters are disposed after the stream is closed, whether or not the save
