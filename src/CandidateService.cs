@@ -55,6 +55,7 @@ namespace EasyScreenRectCapture
 			dotsArray = new byte[bitmap.Width * bitmap.Height * 4];
 			Marshal.Copy(bitmapData.Scan0, dotsArray, 0, dotsArray.Length);
 			bitmap.UnlockBits(bitmapData);
+			bitmap.Dispose();
 		}
 
 		public static bool MakeCandidateXY(double x1, double y1, double x2, double y2, bool ignoreCandidate, Rectangle dotRectangle)

@@ -10,7 +10,7 @@ namespace EasyScreenRectCapture
         /// </summary>
         public static string PickFolder(string foldername)
         {
-            var folderBrowserDialog1 = new FolderBrowserDialog();
+            using var folderBrowserDialog1 = new FolderBrowserDialog();
             folderBrowserDialog1.Description = "フォルダーを選択してください。";
             // A starting folder that no longer exists falls back to the configured default.
             folderBrowserDialog1.SelectedPath = Directory.Exists(foldername) ? foldername : ConfigService.foldernameDefault;

@@ -728,7 +728,7 @@ namespace EasyScreenRectCapture
             {
                 Bitmap bitmap1 = new Bitmap(sourceBitmap.Width, sourceBitmap.Height, PixelFormat.Format32bppArgb);
                 Bitmap bitmap2 = new Bitmap(sourceBitmap.Width, sourceBitmap.Height, PixelFormat.Format32bppArgb);
-                Bitmap bitmap3 = new Bitmap(sourceBitmap.Width, sourceBitmap.Height, PixelFormat.Format32bppArgb);
+                Bitmap bitmap3;
 
                 // 明るさ、コントラストを計算
                 float fBright = 1.0f * brightness / 255;
@@ -789,6 +789,7 @@ namespace EasyScreenRectCapture
                 g2.DrawImage(bitmap1, new Rectangle(0, 0, sourceBitmap.Width, sourceBitmap.Height), 0, 0, sourceBitmap.Width, sourceBitmap.Height, GraphicsUnit.Pixel, ia);
                 g2.Dispose();
 
+                bitmap1.Dispose();
                 bitmap1 = null;
 
                 if (bitmap2 == null)
@@ -806,6 +807,7 @@ namespace EasyScreenRectCapture
                     return null;
                 }
 
+                bitmap2.Dispose();
                 bitmap2 = null;
 
                 return bitmap3;
