@@ -201,7 +201,7 @@ namespace EasyScreenRectCapture
 
             // X軸の1ドットあたりのDIP
             double dipUnitX = PixelService.DotToDIP(1, Axis.X);
-            double dipUnitY = PixelService.DotToDIP(1, Axis.X);
+            double dipUnitY = PixelService.DotToDIP(1, Axis.Y);
 
             // 入力したキーと状態に応じた座標を計算
             // どんな時でも、範囲チェックは必要
