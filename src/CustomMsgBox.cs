@@ -38,8 +38,6 @@ namespace EasyScreenRectCapture
 
         private MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
         {
-            IntPtr hWnd = ((HwndSource)PresentationSource.FromVisual(ownerWindow)).Handle;
-            IntPtr WindLong = GetWindowLong(hWnd, GWLP_HWNDPARENT);
             IntPtr ThreadId = GetCurrentThreadId();
             // The hook is thread-local, so it only sees windows created on this UI thread; it has
             // to be installed before MessageBox.Show creates the dialog. Its procedure is in this

@@ -27,15 +27,11 @@ namespace EasyScreenRectCapture
         public delegate IntPtr HOOKPROC(int nCode, IntPtr wParam, IntPtr lParam);
 
         #region 定数定義、インポート
-        public const int GWLP_HWNDPARENT = -8;
         public const int WH_CBT = 5;
         public const int HCBT_ACTIVATE = 5;
         public const uint SWP_NOSIZE = 0x0001;
         public const uint SWP_NOZORDER = 0x0004;
         public const uint SWP_NOACTIVATE = 0x0010;
-
-        [DllImport("user32.dll")]
-        public static extern IntPtr GetWindowLong(IntPtr hWnd, int nIndex);
 
         // The thread id is a DWORD; it widens to the IntPtr that SetWindowsHookEx takes.
         [DllImport("kernel32.dll")]
