@@ -56,7 +56,6 @@ namespace EasyScreenRectCapture
     public enum TransformResult
     {
         Success,
-        Succeed = Success,
         Failure,
         NoChange
     }
@@ -64,7 +63,6 @@ namespace EasyScreenRectCapture
     public enum CaptureMode
     {
         NewWithoutRect,
-        New = NewWithoutRect,
         NewWithRect,
         Undo
     }

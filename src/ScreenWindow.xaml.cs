@@ -52,12 +52,12 @@ namespace EasyScreenRectCapture
             this.Width = SystemParameters.PrimaryScreenWidth;
             this.Height = SystemParameters.PrimaryScreenHeight;
 
-            if (this.captureMode == CaptureMode.New || this.captureMode == CaptureMode.NewWithRect)
+            if (this.captureMode == CaptureMode.NewWithoutRect || this.captureMode == CaptureMode.NewWithRect)
             {
                 ImageService.StoreScreenBitmap();
             }
 
-            // Only New and NewWithRect take a fresh screenshot. Other modes reuse the bitmap
+            // Only NewWithoutRect and NewWithRect take a fresh screenshot. Other modes reuse the bitmap
             // already stored in ImageService, so the overlay shows the same frozen screen as the
             // previous capture.
             IntPtr hBitmap = ImageService.screenBitmap.GetHbitmap();

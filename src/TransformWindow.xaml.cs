@@ -824,9 +824,9 @@ namespace EasyScreenRectCapture
             var result = ImageService.MakeUpBitmap((int)SliderBrightness.Value, (int)SliderContrast.Value, (int)SliderSaturation.Value, (int)SliderSharpness.Value);
 
             DoEvents();
-            // Any result other than Succeed or Failure leaves both the image and the value label
+            // Any result other than Success or Failure leaves both the image and the value label
             // unchanged.
-            if ((int)result == (int)TransformResult.Succeed)
+            if (result == TransformResult.Success)
             {
                 ImageService.ReDrawMainWindowSp(mainWindow);
                 TextBlockBrightness.Text = ((int)(SliderBrightness.Value)).ToString();
@@ -856,7 +856,7 @@ namespace EasyScreenRectCapture
             var result = ImageService.MakeUpBitmap((int)SliderBrightness.Value, (int)SliderContrast.Value, (int)SliderSaturation.Value, (int)SliderSharpness.Value);
 
             DoEvents();
-            if ((int)result == (int)TransformResult.Succeed)
+            if (result == TransformResult.Success)
             {
                 ImageService.ReDrawMainWindowSp(mainWindow);
                 TextBlockContrast.Text = ((int)SliderContrast.Value).ToString();
@@ -886,7 +886,7 @@ namespace EasyScreenRectCapture
             var result = ImageService.MakeUpBitmap((int)SliderBrightness.Value, (int)SliderContrast.Value, (int)SliderSaturation.Value, (int)SliderSharpness.Value);
 
             DoEvents();
-            if ((int)result == (int)TransformResult.Succeed)
+            if (result == TransformResult.Success)
             {
                 ImageService.ReDrawMainWindowSp(mainWindow);
                 TextBlockSaturation.Text = ((int)SliderSaturation.Value).ToString();
@@ -916,7 +916,7 @@ namespace EasyScreenRectCapture
             var result = ImageService.MakeUpBitmap((int)SliderBrightness.Value, (int)SliderContrast.Value, (int)SliderSaturation.Value, (int)SliderSharpness.Value);
 
             DoEvents();
-            if ((int)result == (int)TransformResult.Succeed)
+            if (result == TransformResult.Success)
             {
                 ImageService.ReDrawMainWindowSp(mainWindow);
                 TextBlockSharpness.Text = ((int)SliderSharpness.Value).ToString();
@@ -1013,7 +1013,7 @@ namespace EasyScreenRectCapture
             var result = ImageService.MakeUpBitmap((int)SliderBrightness.Value, (int)SliderContrast.Value, (int)SliderSaturation.Value, (int)SliderSharpness.Value);
 
             DoEvents();
-            if ((int)result == (int)TransformResult.Succeed)
+            if (result == TransformResult.Success)
             {
                 ImageService.ReDrawMainWindowSp(mainWindow);
             }
@@ -1046,7 +1046,7 @@ namespace EasyScreenRectCapture
             var result = ImageService.MakeUpBitmap((int)SliderBrightness.Value, (int)SliderContrast.Value, (int)SliderSaturation.Value, (int)SliderSharpness.Value);
 
             DoEvents();
-            if ((int)result == (int)TransformResult.Succeed)
+            if (result == TransformResult.Success)
             {
                 ImageService.ReDrawMainWindowSp(mainWindow);
             }
@@ -1080,7 +1080,7 @@ namespace EasyScreenRectCapture
             var result = ImageService.MakeUpBitmap((int)SliderBrightness.Value, (int)SliderContrast.Value, (int)SliderSaturation.Value, (int)SliderSharpness.Value);
 
             DoEvents();
-            if ((int)result == (int)TransformResult.Succeed)
+            if (result == TransformResult.Success)
             {
                 ImageService.ReDrawMainWindowSp(mainWindow);
             }
@@ -1114,7 +1114,7 @@ namespace EasyScreenRectCapture
             var result = ImageService.MakeUpBitmap((int)SliderBrightness.Value, (int)SliderContrast.Value, (int)SliderSaturation.Value, (int)SliderSharpness.Value);
 
             DoEvents();
-            if ((int)result == (int)TransformResult.Succeed)
+            if (result == TransformResult.Success)
             {
                 ImageService.ReDrawMainWindowSp(mainWindow);
             }
