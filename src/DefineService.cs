@@ -30,7 +30,7 @@ namespace EasyScreenRectCapture
         /// Returns the result kind, an error position in the pattern (-1 on success), an error
         /// message, and the file name without extension.
         /// </summary>
-        public static (AnalysisResult resultCode, int errIndex, string analyzedStr, string forNextSrialOuterWhole/*保存用ファイル名*/) Analyse(string filenameDef, string foldername)
+        public static (AnalysisResult resultCode, int errIndex, string errorMessage, string filename/*保存用ファイル名*/) Analyse(string filenameDef, string foldername)
         {
             StringBuilder filename = new StringBuilder();
             int index = 0;

@@ -68,17 +68,17 @@ namespace EasyScreenRectCapture
             );
 
             var resultCode = results.resultCode;
-            var analyzedStr = results.analyzedStr;
-            var forNextSrialOuterWhole = results.forNextSrialOuterWhole;
+            var errorMessage = results.errorMessage;
+            var filename = results.filename;
 
             if (resultCode == AnalysisResult.Success)
             {
-                TextBoxFilename.Text = forNextSrialOuterWhole + ComboExtension.Text;
+                TextBoxFilename.Text = filename + ComboExtension.Text;
                 StatusMessage.Text = "";
             }
             else
             {
-                StatusMessage.Text = analyzedStr;
+                StatusMessage.Text = errorMessage;
             }
         }
 
@@ -1241,7 +1241,7 @@ namespace EasyScreenRectCapture
 
             StatusMessage.Text = "ファイル名を作成中。しばらくお待ちください...";
 
-            (AnalysisResult resultCode, int errIndex, string analyzedStr, string forNextSrialOuterWhole) results;
+            (AnalysisResult resultCode, int errIndex, string errorMessage, string filename) results;
 
             // Coalescing loop: each pass analyses one definition, then compares it with
             // DefineService.latestFilenameDef, which keystrokes keep overwriting while the
@@ -1278,15 +1278,15 @@ namespace EasyScreenRectCapture
 
             var resultCode = results.resultCode;
             var errIndex = results.errIndex;
-            var analyzedStr = results.analyzedStr;
-            var forNextSrialOuterWhole = results.forNextSrialOuterWhole;
+            var errorMessage = results.errorMessage;
+            var filename = results.filename;
 
             if (resultCode == AnalysisResult.Success)
             {
                 // The file name shown is the analysed name plus the extension chosen in
                 // ComboExtension, e.g. "shot_003" + ".png". ComboExtension_SelectionChanged relies
                 // on this last dot when it swaps the extension.
-                TextBoxFilename.Text = forNextSrialOuterWhole + ComboExtension.Text;
+                TextBoxFilename.Text = filename + ComboExtension.Text;
                 StatusMessage.Text = "";
             }
             else
@@ -1302,7 +1302,7 @@ namespace EasyScreenRectCapture
                         filenameDefTextBox.SelectionStart = errIndex;
                         filenameDefTextBox.SelectionLength = 0;
                     }
-                    StatusMessage.Text = analyzedStr;
+                    StatusMessage.Text = errorMessage;
                 }
                 else
                 {

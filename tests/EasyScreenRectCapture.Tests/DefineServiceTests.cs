@@ -19,7 +19,7 @@ namespace EasyScreenRectCapture.Tests
         }
 
         // As MainWindow.ExecFilenameDef does: the definition is recorded as the latest one first.
-        private static (AnalysisResult resultCode, int errIndex, string analyzedStr, string forNextSrialOuterWhole) Analyse(string definition, string foldername)
+        private static (AnalysisResult resultCode, int errIndex, string errorMessage, string filename) Analyse(string definition, string foldername)
         {
             DefineService.latestFilenameDef = definition;
             return DefineService.Analyse(definition, foldername);
@@ -46,7 +46,7 @@ namespace EasyScreenRectCapture.Tests
         [Fact]
         public void SerialInAnEmptyFolderStartsAtTheStartNumber()
         {
-            Assert.Equal("shot07", Analyse("shot[nn;7..9]", folder).forNextSrialOuterWhole);
+            Assert.Equal("shot07", Analyse("shot[nn;7..9]", folder).filename);
         }
 
         [Fact]
@@ -57,7 +57,7 @@ namespace EasyScreenRectCapture.Tests
             var result = Analyse("s[n;1..3]", folder);
 
             Assert.Equal(AnalysisResult.FalureSerialNum, result.resultCode);
-            Assert.Equal("", result.forNextSrialOuterWhole);
+            Assert.Equal("", result.filename);
         }
 
         [Fact]
@@ -91,7 +91,7 @@ namespace EasyScreenRectCapture.Tests
 
             Assert.Equal(AnalysisResult.Success, result.resultCode);
             Assert.Equal(-1, result.errIndex);
-            Assert.Contains(result.forNextSrialOuterWhole, new[] { Expected(before), Expected(after) });
+            Assert.Contains(result.filename, new[] { Expected(before), Expected(after) });
         }
 
         [Theory]
