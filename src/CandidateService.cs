@@ -60,265 +60,265 @@ namespace EasyScreenRectCapture
 
 		public static bool MakeCandidateXY(double x1, double y1, double x2, double y2, bool ignoreCandidate, Rectangle dotRectangle)
 		{
-			int num;
-			int num2;
-			int num3;
-			int num4;
-			int num5;
+			int dotX;
+			int dotY;
+			int dotWidth;
+			int dotHeight;
+			int stride;
 			// An all-zero dotRectangle means "not given", and the DIP rectangle x1..y2 is
 			// converted to dots instead. A real rectangle at the origin with zero size can't be
 			// told apart from this.
 			if (!(dotRectangle.X != 0 || dotRectangle.Y != 0 || dotRectangle.Width != 0 || dotRectangle.Height != 0))
 			{
-				num = PixelService.DIPToDot(x1, Axis.X);
-				num2 = PixelService.DIPToDot(y1, Axis.Y);
-				num3 = PixelService.DIPToDot(x2 - x1, Axis.X);
-				num4 = PixelService.DIPToDot(y2 - y1, Axis.Y);
-				num5 = num3 * 4;
+				dotX = PixelService.DIPToDot(x1, Axis.X);
+				dotY = PixelService.DIPToDot(y1, Axis.Y);
+				dotWidth = PixelService.DIPToDot(x2 - x1, Axis.X);
+				dotHeight = PixelService.DIPToDot(y2 - y1, Axis.Y);
+				stride = dotWidth * 4;
 			}
 			else
 			{
-				num = dotRectangle.X;
-				num2 = dotRectangle.Y;
-				num3 = dotRectangle.Width;
-				num4 = dotRectangle.Height;
-				num5 = num3 * 4;
+				dotX = dotRectangle.X;
+				dotY = dotRectangle.Y;
+				dotWidth = dotRectangle.Width;
+				dotHeight = dotRectangle.Height;
+				stride = dotWidth * 4;
 			}
 			// Number of edges kept per side: 4 plus one per 15 dots of half the width. Example:
 			// width 300 gives 4 + 150/15 = 14.
-			int num6 = 4 + num3 / 2 / 15;
+			int keepCount = 4 + dotWidth / 2 / 15;
 			bool result = true;
-			MakeDotsArray(num, num2, num3, num4, out var dotsArray);
-			int[,] array = new int[num4, 3];
-			int[,] array2 = new int[num4, 3];
-			int[,] array3 = new int[num3, 3];
-			int[,] array4 = new int[num3, 3];
-			for (int i = 0; i < num4; i++)
+			MakeDotsArray(dotX, dotY, dotWidth, dotHeight, out var dotsArray);
+			int[,] prevColumn = new int[dotHeight, 3];
+			int[,] column = new int[dotHeight, 3];
+			int[,] prevRow = new int[dotWidth, 3];
+			int[,] row = new int[dotWidth, 3];
+			for (int y = 0; y < dotHeight; y++)
 			{
-				// Each row is num5 = width*4 bytes (32bpp). The stride is assumed to equal
+				// Each row is stride = width*4 bytes (32bpp). The stride is assumed to equal
 				// width*4, which holds for Format32bppArgb because every row is already 4-byte
 				// aligned.
-				int num8 = i * num5;
+				int offset = y * stride;
 				// Bytes 0..2 are B, G, R in Format32bppArgb memory order. Alpha is ignored.
-				array[i, 0] = dotsArray[num8];
-				array[i, 1] = dotsArray[num8 + 1];
-				array[i, 2] = dotsArray[num8 + 2];
+				prevColumn[y, 0] = dotsArray[offset];
+				prevColumn[y, 1] = dotsArray[offset + 1];
+				prevColumn[y, 2] = dotsArray[offset + 2];
 			}
-			Dictionary<int, int> dictionary = new Dictionary<int, int>();
-			for (int j = 1; j < num3 / 2; j++)
+			Dictionary<int, int> changeCounts = new Dictionary<int, int>();
+			for (int x = 1; x < dotWidth / 2; x++)
 			{
-				int num9 = 0;
-				for (int k = 0; k < num4; k++)
+				int changedCount = 0;
+				for (int y = 0; y < dotHeight; y++)
 				{
-					int num10 = k * num5 + j * 4;
-					array2[k, 0] = dotsArray[num10];
-					array2[k, 1] = dotsArray[num10 + 1];
-					array2[k, 2] = dotsArray[num10 + 2];
-					int num11 = Math.Abs(array2[k, 0] - array[k, 0]);
-					int num12 = Math.Abs(array2[k, 1] - array[k, 1]);
-					int num13 = Math.Abs(array2[k, 2] - array[k, 2]);
+					int offset = y * stride + x * 4;
+					column[y, 0] = dotsArray[offset];
+					column[y, 1] = dotsArray[offset + 1];
+					column[y, 2] = dotsArray[offset + 2];
+					int diffB = Math.Abs(column[y, 0] - prevColumn[y, 0]);
+					int diffG = Math.Abs(column[y, 1] - prevColumn[y, 1]);
+					int diffR = Math.Abs(column[y, 2] - prevColumn[y, 2]);
 					// A column counts as changed in this row if any channel differs by
 					// minJudgeValue (6) or more from the previous column.
-					if (num11 >= minJudgeValue || num12 >= minJudgeValue || num13 >= minJudgeValue)
+					if (diffB >= minJudgeValue || diffG >= minJudgeValue || diffR >= minJudgeValue)
 					{
-						num9++;
+						changedCount++;
 					}
 				}
-				dictionary[j] = num9;
+				changeCounts[x] = changedCount;
 				// Slides the comparison window: the current column becomes the previous one, and a
 				// new buffer is made for the next column.
-				array = array2;
-				array2 = new int[num4, 3];
+				prevColumn = column;
+				column = new int[dotHeight, 3];
 			}
 			LeftPopular.Clear();
 			// Columns are ranked by how many rows changed against the column before them. The
-			// best-scoring one becomes the candidate edge, and up to num6 non-zero ones are kept
-			// for jumping.
-			foreach (KeyValuePair<int, int> item in (from j in dictionary
-			orderby j.Value descending
-			select j).Take(num6))
+			// best-scoring one becomes the candidate edge, and up to keepCount non-zero ones are
+			// kept for jumping.
+			foreach (KeyValuePair<int, int> entry in (from pair in changeCounts
+			orderby pair.Value descending
+			select pair).Take(keepCount))
 			{
-				if (item.Value > 0)
+				if (entry.Value > 0)
 				{
-					LeftPopular.Add(x1 + PixelService.DotToDIP(item.Key, Axis.X));
+					LeftPopular.Add(x1 + PixelService.DotToDIP(entry.Key, Axis.X));
 				}
 			}
 			if (LeftPopular.Count > 0)
 			{
 				// The top-ranked column is taken before sorting. After the sort the list is
 				// ascending, and x1 goes first so JumpPrev can return to the original edge.
-				candidate.Item1 = LeftPopular[0];
+				candidate.x = LeftPopular[0];
 				LeftPopular.Sort();
 				LeftPopular.Insert(0, x1);
 			}
 			else
 			{
-				candidate.Item1 = x1;
+				candidate.x = x1;
 				LeftPopular.Add(x1);
 				result = false;
 			}
-			for (int l = 0; l < num4; l++)
+			for (int y = 0; y < dotHeight; y++)
 			{
-				int num14 = l * num5 + (num3 - 1) * 4;
-				array[l, 0] = dotsArray[num14];
-				array[l, 1] = dotsArray[num14 + 1];
-				array[l, 2] = dotsArray[num14 + 2];
+				int offset = y * stride + (dotWidth - 1) * 4;
+				prevColumn[y, 0] = dotsArray[offset];
+				prevColumn[y, 1] = dotsArray[offset + 1];
+				prevColumn[y, 2] = dotsArray[offset + 2];
 			}
-			dictionary = new Dictionary<int, int>();
+			changeCounts = new Dictionary<int, int>();
 			// The right half is scanned from the right edge inwards. Each column is compared with
-			// its right neighbour, and only columns down to num3 / 2 are checked, so the two
+			// its right neighbour, and only columns down to dotWidth / 2 are checked, so the two
 			// halves never overlap.
-			for (int num15 = num3 - 2; num15 >= num3 / 2; num15--)
+			for (int x = dotWidth - 2; x >= dotWidth / 2; x--)
 			{
-				int num16 = 0;
-				for (int m = 0; m < num4; m++)
+				int changedCount = 0;
+				for (int y = 0; y < dotHeight; y++)
 				{
-					int num17 = m * num5 + num15 * 4;
-					array2[m, 0] = dotsArray[num17];
-					array2[m, 1] = dotsArray[num17 + 1];
-					array2[m, 2] = dotsArray[num17 + 2];
-					int num18 = Math.Abs(array2[m, 0] - array[m, 0]);
-					int num19 = Math.Abs(array2[m, 1] - array[m, 1]);
-					int num20 = Math.Abs(array2[m, 2] - array[m, 2]);
-					if (num18 >= minJudgeValue || num19 >= minJudgeValue || num20 >= minJudgeValue)
+					int offset = y * stride + x * 4;
+					column[y, 0] = dotsArray[offset];
+					column[y, 1] = dotsArray[offset + 1];
+					column[y, 2] = dotsArray[offset + 2];
+					int diffB = Math.Abs(column[y, 0] - prevColumn[y, 0]);
+					int diffG = Math.Abs(column[y, 1] - prevColumn[y, 1]);
+					int diffR = Math.Abs(column[y, 2] - prevColumn[y, 2]);
+					if (diffB >= minJudgeValue || diffG >= minJudgeValue || diffR >= minJudgeValue)
 					{
-						num16++;
+						changedCount++;
 					}
 				}
-				dictionary[num15] = num16;
-				array = array2;
-				array2 = new int[num4, 3];
+				changeCounts[x] = changedCount;
+				prevColumn = column;
+				column = new int[dotHeight, 3];
 			}
 			RightPopular.Clear();
-			foreach (KeyValuePair<int, int> item2 in (from j in dictionary
-			orderby j.Value descending
-			select j).Take(num6))
+			foreach (KeyValuePair<int, int> entry in (from pair in changeCounts
+			orderby pair.Value descending
+			select pair).Take(keepCount))
 			{
-				if (item2.Value > 0)
+				if (entry.Value > 0)
 				{
 					// The +1 puts the right edge just past the changed column, so that column
 					// falls inside the selection.
-					RightPopular.Add(x1 + PixelService.DotToDIP(item2.Key, Axis.X) + 1.0);
+					RightPopular.Add(x1 + PixelService.DotToDIP(entry.Key, Axis.X) + 1.0);
 				}
 			}
 			if (RightPopular.Count > 0)
 			{
-				candidate.Item3 = RightPopular[0];
+				candidate.xx = RightPopular[0];
 				RightPopular.Sort();
 				// x2 is appended after sorting so the outer edge stays the last and largest entry.
 				RightPopular.Add(x2);
 			}
 			else
 			{
-				candidate.Item3 = x2;
+				candidate.xx = x2;
 				RightPopular.Add(x2);
 				result = false;
 			}
-			for (int n = 0; n < num3; n++)
+			for (int x = 0; x < dotWidth; x++)
 			{
-				int num21 = n * 4;
-				array3[n, 0] = dotsArray[num21];
-				array3[n, 1] = dotsArray[num21 + 1];
-				array3[n, 2] = dotsArray[num21 + 2];
+				int offset = x * 4;
+				prevRow[x, 0] = dotsArray[offset];
+				prevRow[x, 1] = dotsArray[offset + 1];
+				prevRow[x, 2] = dotsArray[offset + 2];
 			}
-			dictionary = new Dictionary<int, int>();
-			for (int num22 = 1; num22 < num4 / 2; num22++)
+			changeCounts = new Dictionary<int, int>();
+			for (int y = 1; y < dotHeight / 2; y++)
 			{
-				int num23 = 0;
-				for (int num24 = 0; num24 < num3; num24++)
+				int changedCount = 0;
+				for (int x = 0; x < dotWidth; x++)
 				{
-					int num25 = num22 * num5 + num24 * 4;
-					array4[num24, 0] = dotsArray[num25];
-					array4[num24, 1] = dotsArray[num25 + 1];
-					array4[num24, 2] = dotsArray[num25 + 2];
-					int num26 = Math.Abs(array4[num24, 0] - array3[num24, 0]);
-					int num27 = Math.Abs(array4[num24, 1] - array3[num24, 1]);
-					int num28 = Math.Abs(array4[num24, 2] - array3[num24, 2]);
-					if (num26 >= minJudgeValue || num27 >= minJudgeValue || num28 >= minJudgeValue)
+					int offset = y * stride + x * 4;
+					row[x, 0] = dotsArray[offset];
+					row[x, 1] = dotsArray[offset + 1];
+					row[x, 2] = dotsArray[offset + 2];
+					int diffB = Math.Abs(row[x, 0] - prevRow[x, 0]);
+					int diffG = Math.Abs(row[x, 1] - prevRow[x, 1]);
+					int diffR = Math.Abs(row[x, 2] - prevRow[x, 2]);
+					if (diffB >= minJudgeValue || diffG >= minJudgeValue || diffR >= minJudgeValue)
 					{
-						num23++;
+						changedCount++;
 					}
 				}
-				dictionary[num22] = num23;
-				array3 = array4;
-				array4 = new int[num3, 3];
+				changeCounts[y] = changedCount;
+				prevRow = row;
+				row = new int[dotWidth, 3];
 			}
 			UpPopular.Clear();
-			foreach (KeyValuePair<int, int> item3 in (from j in dictionary
-			orderby j.Value descending
-			select j).Take(num6))
+			foreach (KeyValuePair<int, int> entry in (from pair in changeCounts
+			orderby pair.Value descending
+			select pair).Take(keepCount))
 			{
-				if (item3.Value > 0)
+				if (entry.Value > 0)
 				{
-					UpPopular.Add(y1 + PixelService.DotToDIP(item3.Key, Axis.Y));
+					UpPopular.Add(y1 + PixelService.DotToDIP(entry.Key, Axis.Y));
 				}
 			}
 			if (UpPopular.Count > 0)
 			{
-				candidate.Item2 = UpPopular[0];
+				candidate.y = UpPopular[0];
 				UpPopular.Sort();
 				UpPopular.Insert(0, y1);
 			}
 			else
 			{
-				candidate.Item2 = y1;
+				candidate.y = y1;
 				UpPopular.Add(y1);
 				result = false;
 			}
-			for (int num29 = 0; num29 < num3; num29++)
+			for (int x = 0; x < dotWidth; x++)
 			{
-				int num30 = (num4 - 1) * num5 + num29 * 4;
-				array3[num29, 0] = dotsArray[num30];
-				array3[num29, 1] = dotsArray[num30 + 1];
-				array3[num29, 2] = dotsArray[num30 + 2];
+				int offset = (dotHeight - 1) * stride + x * 4;
+				prevRow[x, 0] = dotsArray[offset];
+				prevRow[x, 1] = dotsArray[offset + 1];
+				prevRow[x, 2] = dotsArray[offset + 2];
 			}
-			dictionary = new Dictionary<int, int>();
-			for (int num31 = num4 - 2; num31 >= num4 / 2; num31--)
+			changeCounts = new Dictionary<int, int>();
+			for (int y = dotHeight - 2; y >= dotHeight / 2; y--)
 			{
-				int num32 = 0;
-				for (int num33 = 0; num33 < num3; num33++)
+				int changedCount = 0;
+				for (int x = 0; x < dotWidth; x++)
 				{
-					int num34 = num31 * num5 + num33 * 4;
-					array4[num33, 0] = dotsArray[num34];
-					array4[num33, 1] = dotsArray[num34 + 1];
-					array4[num33, 2] = dotsArray[num34 + 2];
-					int num35 = Math.Abs(array4[num33, 0] - array3[num33, 0]);
-					int num36 = Math.Abs(array4[num33, 1] - array3[num33, 1]);
-					int num37 = Math.Abs(array4[num33, 2] - array3[num33, 2]);
-					if (num35 >= minJudgeValue || num36 >= minJudgeValue || num37 >= minJudgeValue)
+					int offset = y * stride + x * 4;
+					row[x, 0] = dotsArray[offset];
+					row[x, 1] = dotsArray[offset + 1];
+					row[x, 2] = dotsArray[offset + 2];
+					int diffB = Math.Abs(row[x, 0] - prevRow[x, 0]);
+					int diffG = Math.Abs(row[x, 1] - prevRow[x, 1]);
+					int diffR = Math.Abs(row[x, 2] - prevRow[x, 2]);
+					if (diffB >= minJudgeValue || diffG >= minJudgeValue || diffR >= minJudgeValue)
 					{
-						num32++;
+						changedCount++;
 					}
 				}
-				dictionary[num31] = num32;
-				array3 = array4;
-				array4 = new int[num3, 3];
+				changeCounts[y] = changedCount;
+				prevRow = row;
+				row = new int[dotWidth, 3];
 			}
 			DownPopular.Clear();
-			foreach (KeyValuePair<int, int> item4 in (from j in dictionary
-			orderby j.Value descending
-			select j).Take(num6))
+			foreach (KeyValuePair<int, int> entry in (from pair in changeCounts
+			orderby pair.Value descending
+			select pair).Take(keepCount))
 			{
-				if (item4.Value > 0)
+				if (entry.Value > 0)
 				{
-					DownPopular.Add(y1 + PixelService.DotToDIP(item4.Key, Axis.Y) + 1.0);
+					DownPopular.Add(y1 + PixelService.DotToDIP(entry.Key, Axis.Y) + 1.0);
 				}
 			}
 			if (DownPopular.Count > 0)
 			{
-				candidate.Item4 = DownPopular[0];
+				candidate.yy = DownPopular[0];
 				DownPopular.Sort();
 				DownPopular.Add(y2);
 			}
 			else
 			{
-				candidate.Item4 = y2;
+				candidate.yy = y2;
 				DownPopular.Add(y2);
 				result = false;
 			}
 			// If the chosen edges leave a width or height no larger than the minimum, the whole
 			// candidate falls back to the original rectangle rather than only that axis.
-			if (Math.Abs(candidate.Item1 - candidate.Item3) <= ViewService.minRectWidthPixel || Math.Abs(candidate.Item2 - candidate.Item4) <= ViewService.minRectHeightPixel)
+			if (Math.Abs(candidate.x - candidate.xx) <= ViewService.minRectWidthPixel || Math.Abs(candidate.y - candidate.yy) <= ViewService.minRectHeightPixel)
 			{
 				candidate = (x1, y1, x2, y2);
 			}
@@ -347,13 +347,13 @@ namespace EasyScreenRectCapture
 				}
 				else if (sSide == SquareSide.Right)
 				{
-					double x = end.X;
+					double prev = end.X;
 					end.X = JumpPrev(RightPopular, end.X);
 					// The move is undone if it would make the rectangle narrower than the minimum
 					// width. Moving outward (Right key) needs no such check.
 					if (end.X - start.X < ViewService.minRectWidthPixel)
 					{
-						end.X = x;
+						end.X = prev;
 					}
 				}
 			}
@@ -361,11 +361,11 @@ namespace EasyScreenRectCapture
 			{
 				if (sSide == SquareSide.Left)
 				{
-					double x2 = start.X;
+					double prev = start.X;
 					start.X = JumpNext(LeftPopular, start.X);
 					if (end.X - start.X < ViewService.minRectWidthPixel)
 					{
-						start.X = x2;
+						start.X = prev;
 					}
 				}
 				else if (sSide == SquareSide.Right)
@@ -381,11 +381,11 @@ namespace EasyScreenRectCapture
 				}
 				else if (sSide == SquareSide.Down)
 				{
-					double y = end.Y;
+					double prev = end.Y;
 					end.Y = JumpPrev(DownPopular, end.Y);
 					if (end.Y - start.Y < ViewService.minRectHeightPixel)
 					{
-						end.Y = y;
+						end.Y = prev;
 					}
 				}
 			}
@@ -393,11 +393,11 @@ namespace EasyScreenRectCapture
 			{
 				if (sSide == SquareSide.Up)
 				{
-					double y2 = start.Y;
+					double prev = start.Y;
 					start.Y = JumpNext(UpPopular, start.Y);
 					if (end.Y - start.Y < ViewService.minRectHeightPixel)
 					{
-						start.Y = y2;
+						start.Y = prev;
 					}
 				}
 				else if (sSide == SquareSide.Down)
@@ -414,12 +414,12 @@ namespace EasyScreenRectCapture
 		/// </summary>
 		private static double JumpPrev(List<double> popular, double currentValue)
 		{
-			int num = popular.BinarySearch(currentValue);
-			if (num >= 1)
+			int index = popular.BinarySearch(currentValue);
+			if (index >= 1)
 			{
-				return popular[num - 1];
+				return popular[index - 1];
 			}
-			if (num == 0)
+			if (index == 0)
 			{
 				return currentValue;
 			}
@@ -429,7 +429,7 @@ namespace EasyScreenRectCapture
 			{
 				return currentValue;
 			}
-			return popular.Last((double v) => v < currentValue);
+			return popular.Last(v => v < currentValue);
 		}
 
 		/// <summary>
@@ -438,20 +438,20 @@ namespace EasyScreenRectCapture
 		/// </summary>
 		private static double JumpNext(List<double> popular, double currentValue)
 		{
-			int num = popular.BinarySearch(currentValue);
-			if (num == popular.Count - 1)
+			int index = popular.BinarySearch(currentValue);
+			if (index == popular.Count - 1)
 			{
 				return currentValue;
 			}
-			if (num >= 0)
+			if (index >= 0)
 			{
-				return popular[num + 1];
+				return popular[index + 1];
 			}
 			if (popular[popular.Count - 1] <= currentValue)
 			{
 				return currentValue;
 			}
-			return popular.First((double v) => v > currentValue);
+			return popular.First(v => v > currentValue);
 		}
 
 		/// <summary>
@@ -478,17 +478,17 @@ namespace EasyScreenRectCapture
 			default:
 				return -1.0;
 			}
-			double num = double.MaxValue;
+			double smallest = double.MaxValue;
 			foreach (double item in list)
 			{
-				if (Math.Abs(item - currentValue) <= ViewService.toleranceSpan && item < num)
+				if (Math.Abs(item - currentValue) <= ViewService.toleranceSpan && item < smallest)
 				{
-					num = item;
+					smallest = item;
 				}
 			}
-			if (num < double.MaxValue)
+			if (smallest < double.MaxValue)
 			{
-				return num;
+				return smallest;
 			}
 			return -1.0;
 		}
