@@ -571,23 +571,23 @@ namespace EasyScreenRectCapture
 		{
 			{
 				SaveFormat.Bmp,
-				System.Drawing.Imaging.ImageFormat.Bmp
+				ImageFormat.Bmp
 			},
 			{
 				SaveFormat.Png,
-				System.Drawing.Imaging.ImageFormat.Png
+				ImageFormat.Png
 			},
 			{
 				SaveFormat.Jpeg,
-				System.Drawing.Imaging.ImageFormat.Jpeg
+				ImageFormat.Jpeg
 			},
 			{
 				SaveFormat.Tiff,
-				System.Drawing.Imaging.ImageFormat.Tiff
+				ImageFormat.Tiff
 			},
 			{
 				SaveFormat.Gif,
-				System.Drawing.Imaging.ImageFormat.Gif
+				ImageFormat.Gif
 			}
 		};
 
@@ -597,7 +597,7 @@ namespace EasyScreenRectCapture
 		/// </summary>
 		public static void SaveParameter()
 		{
-			using StreamWriter streamWriter = new StreamWriter(System.IO.Path.Combine(Setting.AppFolder, Setting.InfFileName), append: false, Encoding.UTF8);
+			using StreamWriter streamWriter = new StreamWriter(Path.Combine(Setting.AppFolder, Setting.InfFileName), append: false, Encoding.UTF8);
 			using JsonTextWriter jsonWriter = new JsonTextWriter(streamWriter);
 			try
 			{
@@ -619,9 +619,9 @@ namespace EasyScreenRectCapture
 		/// </summary>
 		public static void LoadParameter()
 		{
-			if (File.Exists(System.IO.Path.Combine(Setting.AppFolder, Setting.InfFileName)))
+			if (File.Exists(Path.Combine(Setting.AppFolder, Setting.InfFileName)))
 			{
-				using FileStream stream = new FileStream(System.IO.Path.Combine(Setting.AppFolder, Setting.InfFileName), FileMode.Open);
+				using FileStream stream = new FileStream(Path.Combine(Setting.AppFolder, Setting.InfFileName), FileMode.Open);
 				using StreamReader reader = new StreamReader(stream, Encoding.UTF8);
 				using JsonTextReader jtr = new JsonTextReader(reader);
 				try
@@ -647,18 +647,18 @@ namespace EasyScreenRectCapture
 				{
 					MainWindowRect = (0.0, 0.0, Application.Current.MainWindow.MinWidth, Application.Current.MainWindow.MinHeight),
 					UsageWindowRect = (0.0, 0.0, windowMinimum.Width, windowMinimum.Height),
-					DelayTime = 200,
-					MaskPercent = 40,
-					MinimizeWindowChecked = true,
-					CopyToClipboardChecked = false,
-					CaptureMouseCursorChecked = false,
-					JpegQuality = 90,
-					TiffNoCompress = false,
+					DelayTime = delayTimeDefault,
+					MaskPercent = maskPercentDefault,
+					MinimizeWindowChecked = minimizeWindowDefault,
+					CopyToClipboardChecked = copyToClipboardDefault,
+					CaptureMouseCursorChecked = captureMouseCursorDefault,
+					JpegQuality = jpegQualityDefault,
+					TiffNoCompress = tiffNoCompressDefault,
 					Foldernames = new List<string> { foldernameDefault },
 					FoldernameSelectedItem = foldernameDefault,
 					FilenameDefs = new List<string> { filenameDefDefault },
 					FilenameDefSelectedItem = filenameDefDefault,
-					Extension = ".png"
+					Extension = extensionDefault
 				};
 				return;
 			}
@@ -667,15 +667,15 @@ namespace EasyScreenRectCapture
 			cStrage.TransformWindowPos = ValidateWindowPos(cStrage.TransformWindowPos);
 			if (!DelayTimes.Contains(cStrage.DelayTime))
 			{
-				cStrage.DelayTime = 200;
+				cStrage.DelayTime = delayTimeDefault;
 			}
 			if (!MaskPercents.Contains(cStrage.MaskPercent))
 			{
-				cStrage.MaskPercent = 40;
+				cStrage.MaskPercent = maskPercentDefault;
 			}
 			if (cStrage.JpegQuality < JpegQualityLimit.Item1 || cStrage.JpegQuality > JpegQualityLimit.Item2)
 			{
-				cStrage.JpegQuality = 90;
+				cStrage.JpegQuality = jpegQualityDefault;
 			}
 			// Combo events are off while the folder list is rebuilt, so list changes don't fire
 			// selection handlers.
@@ -689,14 +689,13 @@ namespace EasyScreenRectCapture
 			{
 				// The loop runs backwards so RemoveAt doesn't shift the indexes still to be
 				// visited.
-				for (int num = cStrage.Foldernames.Count - 1; num >= 0; num--)
+				for (int i = cStrage.Foldernames.Count - 1; i >= 0; i--)
 				{
-					cStrage.Foldernames[num] = cStrage.Foldernames[num].Trim();
-					if (!(cStrage.Foldernames[num] == ""))
+					cStrage.Foldernames[i] = cStrage.Foldernames[i].Trim();
+					if (cStrage.Foldernames[i] == "")
 					{
-						continue;
+						cStrage.Foldernames.RemoveAt(i);
 					}
-					cStrage.Foldernames.RemoveAt(num);
 				}
 				cStrage.Foldernames = cStrage.Foldernames.Distinct().ToList();
 				if (cStrage.Foldernames.Count == 0)
@@ -712,12 +711,12 @@ namespace EasyScreenRectCapture
 				{
 					cStrage.FoldernameSelectedItem = cStrage.FoldernameSelectedItem.Trim();
 					// The selected folder always ends up at index 0, and is added if it's missing.
-					int num2 = cStrage.Foldernames.IndexOf(cStrage.FoldernameSelectedItem);
-					if (num2 < 0)
+					int selectedIndex = cStrage.Foldernames.IndexOf(cStrage.FoldernameSelectedItem);
+					if (selectedIndex < 0)
 					{
 						cStrage.Foldernames.Insert(0, string.Copy(cStrage.FoldernameSelectedItem));
 					}
-					else if (num2 != 0)
+					else if (selectedIndex != 0)
 					{
 						cStrage.Foldernames.Remove(cStrage.FoldernameSelectedItem);
 						cStrage.Foldernames.Insert(0, string.Copy(cStrage.FoldernameSelectedItem));
@@ -733,21 +732,21 @@ namespace EasyScreenRectCapture
 			}
 			else
 			{
-				for (int num3 = cStrage.FilenameDefs.Count - 1; num3 >= 0; num3--)
+				for (int i = cStrage.FilenameDefs.Count - 1; i >= 0; i--)
 				{
 					// Only leading whitespace is trimmed here, because trailing spaces may be part
 					// of a file-name pattern.
-					cStrage.FilenameDefs[num3] = cStrage.FilenameDefs[num3].TrimStart(Array.Empty<char>());
-					if (cStrage.FilenameDefs[num3] == "")
+					cStrage.FilenameDefs[i] = cStrage.FilenameDefs[i].TrimStart();
+					if (cStrage.FilenameDefs[i] == "")
 					{
-						cStrage.FilenameDefs.RemoveAt(num3);
+						cStrage.FilenameDefs.RemoveAt(i);
 						continue;
 					}
 					// Patterns are capped at 256 characters. The cut runs before Distinct, so two
 					// long entries that match in their first 256 characters merge into one.
-					if (cStrage.FilenameDefs[num3].Length > 256)
+					if (cStrage.FilenameDefs[i].Length > 256)
 					{
-						cStrage.FilenameDefs[num3] = cStrage.FilenameDefs[num3].Substring(0, 256);
+						cStrage.FilenameDefs[i] = cStrage.FilenameDefs[i].Substring(0, 256);
 					}
 				}
 				cStrage.FilenameDefs = cStrage.FilenameDefs.Distinct().ToList();
@@ -762,17 +761,17 @@ namespace EasyScreenRectCapture
 				}
 				else
 				{
-					cStrage.FilenameDefSelectedItem = cStrage.FilenameDefSelectedItem.TrimStart(Array.Empty<char>());
+					cStrage.FilenameDefSelectedItem = cStrage.FilenameDefSelectedItem.TrimStart();
 					if (cStrage.FilenameDefSelectedItem.Length > 256)
 					{
 						cStrage.FilenameDefSelectedItem = cStrage.FilenameDefSelectedItem.Substring(0, 256);
 					}
-					int num4 = cStrage.FilenameDefs.IndexOf(cStrage.FilenameDefSelectedItem);
-					if (num4 < 0)
+					int selectedIndex = cStrage.FilenameDefs.IndexOf(cStrage.FilenameDefSelectedItem);
+					if (selectedIndex < 0)
 					{
 						cStrage.FilenameDefs.Insert(0, string.Copy(cStrage.FilenameDefSelectedItem));
 					}
-					else if (num4 != 0)
+					else if (selectedIndex != 0)
 					{
 						cStrage.FilenameDefs.Remove(cStrage.FilenameDefSelectedItem);
 						cStrage.FilenameDefs.Insert(0, string.Copy(cStrage.FilenameDefSelectedItem));
@@ -782,7 +781,7 @@ namespace EasyScreenRectCapture
 			Setting.comboEventEnable = true;
 			if (string.IsNullOrWhiteSpace(cStrage.Extension) || !Extension_SaveFormat.ContainsKey(cStrage.Extension))
 			{
-				cStrage.Extension = ".png";
+				cStrage.Extension = extensionDefault;
 			}
 		}
 
