@@ -215,14 +215,12 @@ namespace EasyScreenRectCapture
                 return false;
             }
 
-            Double shri_x = x;
-            Double shri_y = y;
-            // The x and y chosen above are the smaller corner coordinates, so shri_xx and shri_yy
-            // are the other corner. The candidate is stored ordered from top-left to bottom-right.
-            Double shri_xx = (shri_x == startPoint.X) ? endPoint.X : startPoint.X;
-            Double shri_yy = (shri_y == startPoint.Y) ? endPoint.Y : startPoint.Y;
+            // The x and y chosen above are the smaller corner coordinates, so xx and yy are the
+            // other corner. The candidate is stored ordered from top-left to bottom-right.
+            Double xx = (x == startPoint.X) ? endPoint.X : startPoint.X;
+            Double yy = (y == startPoint.Y) ? endPoint.Y : startPoint.Y;
 
-            CandidateService.candidate = (shri_x, shri_y, shri_xx, shri_yy);
+            CandidateService.candidate = (x, y, xx, yy);
 
             String s = ImageService.CaptureToBitmap(x, y, wdth, hght);
             // An empty string from ImageService.CaptureToBitmap means success. Any other text is
