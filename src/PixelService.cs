@@ -20,9 +20,9 @@ namespace EasyScreenRectCapture
         // DotToDIP : ドット(int) -> ピクセル(double)
         public static double DotToDIP(int dot, Axis axis)
         {
-            // Axis value 0 uses the horizontal ratio; any other value uses the vertical one.
+            // Axis.X uses the horizontal ratio and Axis.Y the vertical one.
             return dot *
-                ((int)axis == 0 ? PixelPerDot.X : PixelPerDot.Y);
+                (axis == Axis.X ? PixelPerDot.X : PixelPerDot.Y);
         }
 
         // DIPToDot : ピクセル(double) -> ドット(int)
@@ -30,7 +30,7 @@ namespace EasyScreenRectCapture
         {
             // Math.Round rounds .5 to the nearest even dot.
             return (int)Math.Round(pixel /
-                ((int)axis == 0 ? PixelPerDot.X : PixelPerDot.Y));
+                (axis == Axis.X ? PixelPerDot.X : PixelPerDot.Y));
         }
     }
 }

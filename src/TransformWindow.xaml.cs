@@ -118,7 +118,7 @@ namespace EasyScreenRectCapture
             {
                 WindowState = WindowState.Normal;
             }
-            ConfigService.cStrage.TransformWindowPos = new ValueTuple<double, double>(Left, Top);
+            ConfigService.cStrage.TransformWindowPos = (Left, Top);
 
             mainWindow.ChangeAbilityWhenTransform(true);
 
@@ -211,7 +211,7 @@ namespace EasyScreenRectCapture
             int selectStart = TextBoxScaledWidth.SelectionStart;
             for (int i = str.Length - 1; i >= 0; i--)
             {
-                if (((int)'0' > (int)str[i]) || ((int)str[i] > (int)'9'))
+                if (('0' > str[i]) || (str[i] > '9'))
                 {
                     str = str.Remove(i, 1);
                     selectStart = i;
@@ -366,7 +366,7 @@ namespace EasyScreenRectCapture
             int selectStart = TextBoxScaledHeight.SelectionStart;
             for (int i = str.Length - 1; i >= 0; i--)
             {
-                if (((int)'0' > (int)str[i]) || ((int)str[i] > (int)'9'))
+                if (('0' > str[i]) || (str[i] > '9'))
                 {
                     str = str.Remove(i, 1);
                     selectStart = i;
@@ -507,7 +507,7 @@ namespace EasyScreenRectCapture
             // percentage can be typed.
             for (int i = str.Length - 1; i >= 0; i--)
             {
-                if (((int)'0' > (int)str[i]) || ((int)str[i] > (int)'9'))
+                if (('0' > str[i]) || (str[i] > '9'))
                 {
                     if (str[i] != '.')
                     {

@@ -162,30 +162,30 @@ namespace EasyScreenRectCapture
         /// <param name="sSide"></param>
         public static void AdjustMousePositionToSide(Point current, Point start, Point end, SquareSide sSide)
         {
-            // SetCursorPos takes screen dots, so each DIP coordinate is converted and truncated to
-            // int. Only the coordinate across the side changes; the one along the side is kept.
+            // SetCursorPos takes screen dots, so each DIP coordinate is converted to dots. Only the
+            // coordinate across the side changes; the one along the side is kept.
             if (sSide == SquareSide.Left)
                 Win32_MouseInput.SetCursorPos(
-                    (int)PixelService.DIPToDot(start.X, Axis.X),
-                    (int)PixelService.DIPToDot(current.Y, Axis.Y)
+                    PixelService.DIPToDot(start.X, Axis.X),
+                    PixelService.DIPToDot(current.Y, Axis.Y)
                     );
 
             if (sSide == SquareSide.Right)
                 Win32_MouseInput.SetCursorPos(
-                    (int)PixelService.DIPToDot(end.X, Axis.X),
-                    (int)PixelService.DIPToDot(current.Y, Axis.Y)
+                    PixelService.DIPToDot(end.X, Axis.X),
+                    PixelService.DIPToDot(current.Y, Axis.Y)
                     );
 
             if (sSide == SquareSide.Up)
                 Win32_MouseInput.SetCursorPos(
-                    (int)PixelService.DIPToDot(current.X, Axis.X),
-                    (int)PixelService.DIPToDot(start.Y, Axis.Y)
+                    PixelService.DIPToDot(current.X, Axis.X),
+                    PixelService.DIPToDot(start.Y, Axis.Y)
                     );
 
             if (sSide == SquareSide.Down)
                 Win32_MouseInput.SetCursorPos(
-                    (int)PixelService.DIPToDot(current.X, Axis.X),
-                    (int)PixelService.DIPToDot(end.Y, Axis.Y)
+                    PixelService.DIPToDot(current.X, Axis.X),
+                    PixelService.DIPToDot(end.Y, Axis.Y)
                     );
         }
 
