@@ -72,14 +72,9 @@ namespace EasyScreenRectCapture
         public static int sharpness = 0;
 
         /// <summary>
-        /// 保存済み画像（焼付済み画像）の幅、高さ、回転角度、上下反転フラグ、左右反転フラグ、明るさ、コントラスト、（彩度、シャープ）のリスト
-        /// </summary>
-        private static readonly List<(int, int, int, bool, bool, int, int, (int, int))> list = new List<(int, int, int, bool, bool, int, int, (int, int))>();
-
-        /// <summary>
         /// 保存済み画像（焼付済み画像）の幅、高さ、回転角度、上下反転フラグ、左右反転フラグ、明るさ、コントラスト、（彩度、シャープ）のリスト。
         /// </summary>
-        public static List<(int, int, int, bool, bool, int, int, (int, int))> SavedImageInfos = list;
+        public static List<(int, int, int, bool, bool, int, int, (int, int))> SavedImageInfos = new List<(int, int, int, bool, bool, int, int, (int, int))>();
 
         /// <summary>
         /// キャプチャー画像を保存します。
