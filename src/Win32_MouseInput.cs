@@ -77,8 +77,7 @@ namespace EasyScreenRectCapture
             Inputs[0].u.mi.time = 0;
 
             // マウスのシミュレート（右ボタン放す）
-            Inputs[1].type = 0;
-            // type 0 here is INPUT_MOUSE, the same value as the first element's.
+            Inputs[1].type = INPUT_MOUSE;
             Inputs[1].u.mi.dwFlags = MOUSEEVENTF_RIGHTUP;
             Inputs[1].u.mi.dx = 0;
             Inputs[1].u.mi.dy = 0;
@@ -109,7 +108,7 @@ namespace EasyScreenRectCapture
             Inputs[0].u.mi.time = 0;
 
             // マウスのシミュレート（左ボタン押す）
-            Inputs[1].type = 0;
+            Inputs[1].type = INPUT_MOUSE;
             Inputs[1].u.mi.dwFlags = MOUSEEVENTF_LEFTDOWN;
             Inputs[1].u.mi.dx = 0;
             Inputs[1].u.mi.dy = 0;
