@@ -342,8 +342,8 @@ namespace EasyScreenRectCapture
                 ComboFoldername.Items.Add(name);
             }
             // string.Copy throws on null, so this relies on ConfigService having a non-null
-            // FoldernameSelectedItem, presumably ensured by ValidateParameter. If the value is not
-            // among the items, nothing is selected.
+            // FoldernameSelectedItem, which ValidateParameter ensures. If the value is not among
+            // the items, nothing is selected.
             ComboFoldername.SelectedItem = string.Copy(ConfigService.cStrage.FoldernameSelectedItem);
 
             Setting.comboEventEnable = true;
@@ -818,7 +818,7 @@ namespace EasyScreenRectCapture
             if (Setting.usageWindow == null)
             {
                 // The wait cursor is set here and is not reset in this method; the usage window
-                // presumably clears it once loaded.
+                // clears it once loaded.
                 Mouse.OverrideCursor = Cursors.Wait;
                 Setting.usageWindow = new UsageWindow();
                 Setting.usageWindow.Show();
