@@ -388,7 +388,6 @@ namespace EasyScreenRectCapture
         public void SetAbility_UICaptureWithRect(bool enableCaptureWithRect)
         {
             MenuCaptureWithRect.IsEnabled = enableCaptureWithRect;
-            MenuCaptureWithRect.IsEnabled = enableCaptureWithRect;
         }
 
         // メインパネルの UI 操作
