@@ -95,8 +95,8 @@ namespace EasyScreenRectCapture
 			int[,] row = new int[dotWidth, 3];
 			for (int y = 0; y < dotHeight; y++)
 			{
-				// Each row is stride = width*4 bytes (32bpp). The stride is assumed to equal
-				// width*4, which holds for Format32bppArgb because every row is already 4-byte
+				// Each row is stride = width*4 bytes (32bpp). This assumes the bitmap's own stride
+				// is width*4, which holds for Format32bppArgb because every row is already 4-byte
 				// aligned.
 				int offset = y * stride;
 				// Bytes 0..2 are B, G, R in Format32bppArgb memory order. Alpha is ignored.
