@@ -57,9 +57,9 @@ namespace EasyScreenRectCapture
                 ImageService.StoreScreenBitmap();
             }
 
-            // Only NewWithoutRect and NewWithRect take a fresh screenshot. Other modes reuse the bitmap
-            // already stored in ImageService, so the overlay shows the same frozen screen as the
-            // previous capture.
+            // Only NewWithoutRect and NewWithRect take a fresh screenshot. Other modes reuse the
+            // bitmap already stored in ImageService, so the overlay shows the same frozen screen
+            // as the previous capture.
             IntPtr hBitmap = ImageService.screenBitmap.GetHbitmap();
             var brush = new ImageBrush(Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions())) { Stretch = Stretch.Fill };
             // The bitmap source holds its own copy of the pixels, so the GDI bitmap is freed here.
